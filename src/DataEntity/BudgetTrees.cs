@@ -19,7 +19,7 @@ namespace RenneVik.HardCost.DataEntity;
 [Serializable]
 public class BudgetTrees : IDataEntity, IBaseId, IEntity, Furion.DatabaseAccessor.IEntity,
     Furion.DatabaseAccessor.IEntity<Furion.DatabaseAccessor.MasterDbContextLocator>, Furion.DatabaseAccessor.IPrivateEntity,
-    IName, IHierarchy, IModifyBy, IModifyTime
+    IName, IHierarchy, ICreateTime, IModifyBy, IModifyTime
 {
     /// <summary>
     /// One row per tree node, scoped to a version by BVId.
@@ -206,6 +206,14 @@ public class BudgetTrees : IDataEntity, IBaseId, IEntity, Furion.DatabaseAccesso
     [MaxLength(4096)]
     [SugarColumn(ColumnDescription = "备注", DefaultValue = "", Length = 4096)]
     public virtual string Remark { get; set; }
+
+    /// <summary>
+    /// 创建时间 
+    /// </summary>    
+    [Display(Name = "创建时间")]
+    [DisplayName("创建时间")]
+    [SugarColumn(ColumnDescription = "创建时间", DefaultValue = "1753-01-01 00:00:00", IsOnlyIgnoreUpdate = true)]
+    public virtual DateTime CreateTime { get; set; }
 
     /// <summary>
     /// 修改人 

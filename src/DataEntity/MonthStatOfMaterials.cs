@@ -66,4 +66,39 @@ public class MonthStatOfMaterials : IDataEntity, IProjectId
     /// 年份，
     /// </summary>
     [Display(Name = "年份")][DisplayName("年份")][SugarColumn(ColumnDescription = "年份",DefaultValue="0")] public virtual int Year { get; set; }
+
+    /// <summary>
+    /// 客户端IP，
+    /// </summary>
+    [MaxLength(64)][Display(Name = "客户端IP")][DisplayName("客户端IP")][SugarColumn(ColumnDescription = "客户端IP", Length = 64,DefaultValue="")] public virtual string Ip { get; set; }
+
+    /// <summary>
+    /// 客户端，
+    /// </summary>
+    [MaxLength(256)][Display(Name = "客户端")][DisplayName("客户端")][SugarColumn(ColumnDescription = "客户端", Length = 256,DefaultValue="")] public virtual string Client { get; set; }
+
+    /// <summary>
+    /// MAC地址，
+    /// </summary>
+    [MaxLength(64)][Display(Name = "MAC地址")][DisplayName("MAC地址")][SugarColumn(ColumnDescription = "MAC地址", Length = 64,DefaultValue="")] public virtual string MacAddress { get; set; }
+
+    /// <summary>
+    /// 操作人，
+    /// </summary>
+    [MaxLength(64)][Display(Name = "操作人")][DisplayName("操作人")][SugarColumn(ColumnDescription = "操作人", Length = 64,DefaultValue="")] public virtual string Operator { get; set; }
+
+    /// <summary>
+    /// 操作人ID，
+    /// </summary>
+    [Display(Name = "操作人ID")][DisplayName("操作人ID")][SugarColumn(ColumnDescription = "操作人ID",DefaultValue="0")] public virtual long OperatorId { get; set; }
+
+    /// <summary>
+    /// 创建时间，
+    /// </summary>
+    [Display(Name = "创建时间")][DisplayName("创建时间")][SugarColumn(ColumnDescription = "创建时间",DefaultValue="1753-01-01 00:00:00",IsOnlyIgnoreUpdate = true)] public virtual DateTime CreatedTime { get; set; }
+
+    /// <summary>
+    /// 修改时间，
+    /// </summary>
+    [Display(Name = "修改时间")][DisplayName("修改时间")][SugarColumn(ColumnDescription = "修改时间",DefaultValue="1753-01-01 00:00:00")] public virtual DateTime ModifiedTime { get; set; }
 }

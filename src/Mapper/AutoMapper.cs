@@ -12,4 +12,8 @@ public class AutoMapper : IRegister
     public AutoMapper()
      {
     }
+
+    public void Register(TypeAdapterConfig config)
+    {
+    }
 }

@@ -42,8 +42,18 @@ public class BudgetMainMappingService : IBudgetMainMappingService
     [NonAction]
     public async Task<IEnumerable<ValueText<long, long>>> CreateOrGetAsync(IEnumerable<BaseBudgetTreesRequest> request, CancellationToken cancellationToken = default)
     {
-        // Returns an empty set whatever the input.
-        return [];
+        // Each mapping row of the node list is stored once: a row whose ProjectId, DepartmentId and
+        // CMId are already stored is reused. Returns each row's DepartmentId with its Id.
+        var result = new List<ValueText<long, long>>();
+        foreach (var model in Extensions.BudgetMainMappingProcessor.GeneratePaths(request).DistinctBy(m => (m.ProjectId, m.DepartmentId, m.CMId)))
+        {
+            var id = await _repository.AsQueryable().Where(x => x.ProjectId == model.ProjectId && x.DepartmentId == model.DepartmentId && x.CMId == model.CMId)
+                .Select(x => x.Id).FirstAsync(cancellationToken);
+            if (id == 0 && await _repository.InsertAsync(model, cancellationToken))
+                id = model.Id;
+            result.Add(new ValueText<long, long> { Value = model.DepartmentId, Text = id });
+        }
+        return result;
     }
 
     public BudgetMainMappingService(IServiceProvider provider,

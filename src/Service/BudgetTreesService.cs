@@ -211,7 +211,7 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
     public async Task<IEnumerable<BudgetNodeTreeResponse>> GetBudgetTreeAsync(BudgetTreeParamRequest request, CancellationToken cancellationToken)
     {
         List<BudgetNodeTreeResponse> _result = await _repository.AsQueryable()
-            .WhereIF(request.Category > 0, g => (g.Category & (ProjectBusiness)request.Category) > 0)
+            .WhereIF(request.Category > 0, g => ((ProjectBusiness)(string.IsNullOrEmpty(g.Category) ? 0 : Convert.ToInt32(g.Category)) & (ProjectBusiness)request.Category) > 0)
             .Select<BudgetNodeTreeResponse>()
             .ToListAsync(cancellationToken);
         if (!_result.HasVal())
@@ -304,7 +304,7 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
         if (!_result.HasVal())
             return [];
 
-        _result.AssemblySerialNumber();
+        AssemblySerialNumberAsync(_result);
         return _result;
     }
     #endregion
@@ -502,7 +502,7 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
             Text = s.ObjectId
         });
         //已使用量
-        var _quantitys = await _services.GetSumQuantityAsync(_ObjectItems, cancellationToken);
+        var _quantitys = await _services.GetSumQuantityAsync(_ObjectItems.Select(s => new ValueText<long, long> { Value = s.Text, Text = s.Value }), cancellationToken);
         //放样记录
         IEnumerable<BaseRebarLaroutRecordItemResponse>? _rLaroutRecordItem = null;
         //钢筋放样
@@ -534,8 +534,8 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
             // material without a tree row would cause a null dereference here.
             item.Quantity = _items.FirstOrDefault(g => g.ObjectId == item.Id)!.Quantity;
             //已使用量
-            item.UseQuantity = _quantitys.HasVal() && _quantitys!.Any(g => g.Value == item.Id) ?
-                _quantitys!.FirstOrDefault(g => g.Value == item.Id)!.Text : 0m;
+            item.UseQuantity = _quantitys.HasVal() && _quantitys!.Any(g => g.Text2 == item.Id) ?
+                _quantitys!.FirstOrDefault(g => g.Text2 == item.Id)!.Value : 0m;
             //检查是否存在放样记录
             item.RebarLoftingItems = request.IsRebar && _rLaroutRecordItem.HasVal() && _rLaroutRecordItem!.Any(g => g.MaterialId == item.Id)
                 ? _rLaroutRecordItem!.Where(g => g.MaterialId == item.Id) : [];
@@ -1200,9 +1200,9 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
     #region private 处理有最新变更的结构树
     /// <summary>
     /// Runs synchronously despite the Async suffix. It fills SerialNumber in place on the rows that
-    /// are exported.
+    /// are exported or reported.
     /// </summary>
-    private void AssemblySerialNumberAsync(IEnumerable<BudgetNodeExcelResponse> request, long rootId = 0)
+    private void AssemblySerialNumberAsync(IEnumerable<SerialNumberNodeResponse> request, long rootId = 0)
     {
         BuildSerialNumberRecursive(request.ToLookup(g => g.ParentId), rootId);
     }
@@ -1212,9 +1212,9 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
     /// 0) all get the seed "1". A child with Sort 2 under a root becomes "1-2", and its child with
     /// Sort 3 becomes "1-2-3".
     /// </summary>
-    private static void BuildSerialNumberRecursive(ILookup<long, BudgetNodeExcelResponse> lookup, long parentId = 0, string sort = "1")
+    private static void BuildSerialNumberRecursive(ILookup<long, SerialNumberNodeResponse> lookup, long parentId = 0, string sort = "1")
     {
-        foreach (BudgetNodeExcelResponse node in lookup[parentId])
+        foreach (SerialNumberNodeResponse node in lookup[parentId])
         {
             // Root nodes ignore their own Sort, so several roots share the same serial "1".
             node.SerialNumber = parentId == 0 ? sort : $"{sort}-{node.Sort}";

@@ -34,15 +34,9 @@ public partial class BudgetVersionService : IBudgetVersionService
     [DisplayName("获取材料预算版本管理分页列表")]
     public virtual async Task<IPagedList<BudgetVersionItemResponse>> PageAsync(PageBudgetVersionRequest request, CancellationToken cancellationToken = default)
     {
-        var rspData = new
-        {
-            PageIndex = request.Page,
-            PageSize = request.PageSize,
-            TotalRows = 0,
-            TotalPages = 1,
-            Rows = new List<BudgetVersionItemResponse>()
-        };
-        return await Task.FromResult(rspData.Adapt<IPagedList<BudgetVersionItemResponse>>());
+        return await _repository.AsQueryable()
+            .OrderBuilder(request)
+            .ToPagedListAsync<BudgetVersion, BudgetVersionItemResponse>(request, cancellationToken);
     }
 
     /// <summary>

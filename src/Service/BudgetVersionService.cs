@@ -91,7 +91,7 @@ public partial class BudgetVersionService : IBudgetVersionService
         if (!_model!.IsTemp) throw Oops.Oh(L.Get("BudgetVersion_Released", "版本已发布，无法再次发布"));
         // Request values are mapped onto the loaded entity, but only the columns named in the
         // update below are written; other mapped fields are not saved.
-        _model = request.Adapt<BudgetVersion>(_model);
+        _model = request.Adapt(_model);
         _model.IsTemp = false;
         var result = await _repository.AsUpdateable(_model).UpdateColumns(it => new { it.IsTemp, it.Theme, it.Version, it.ModifyBy, it.ModifyTime }).ExecuteCommandAsync(cancellationToken);
         // When no row changes, return before the tree nodes are locked or any usage count is sent.
@@ -99,10 +99,10 @@ public partial class BudgetVersionService : IBudgetVersionService
         //修改树信息版本不能删除
         await _budgetTreeRepository.AsUpdateable().SetColumns(it => it.IsCanDeleted == false).Where(it => it.BVId == request.Id).ExecuteCommandAsync(cancellationToken);
         //修改已发布版本 使用数量
-        var objIds = await _budgetTreeRepository.AsQueryable().Where(f => f.Type == DesignType.Project && f.BVId == request.Id).Select(f => f.ObjectId).ToListAsync(cancellationToken);
-        // A version with no project nodes has no usage to report, so no message is published.
+        var objIds = await _budgetTreeRepository.AsQueryable().Where(f => f.Type == BudgetTreeType.Department && f.BVId == request.Id).Select(f => f.ObjectId).ToListAsync(cancellationToken);
+        // A version with no section nodes has no usage to report, so no message is published.
         if (!objIds.HasVal()) return true;
-        // Usage is counted per ObjectId over this version's project nodes. For example, ObjectIds
+        // Usage is counted per ObjectId over this version's section nodes. For example, ObjectIds
         // [7, 7, 9] give {7: 2, 9: 1}. IsAdd = true marks these as counts to add.
         var data = new DepartmentUseNumRequest()
         {

@@ -123,15 +123,17 @@ public class MonthStatOfMaterialsService : IDynamicApiController, IMonthStatOfMa
     /// <returns></returns>
     [DisplayName("获取指定部位下关联物资的统计数")]
     [NonAction]
-    public async Task<IEnumerable<ValueText<long,decimal>>> GetSumQuantityAsync(IEnumerable<ValueText<long, long>> request, CancellationToken cancellationToken=default)
+    public async Task<IEnumerable<ValueText<long,decimal,long,long>>> GetSumQuantityAsync(IEnumerable<ValueText<long, long>> request, CancellationToken cancellationToken=default)
     {
-        // This returns one entry per matching row with that row's own Quantity, not a total per
-        // pair. Callers see ProjectId in Id, BMMId in Text and MaterialId in Text2.
+        // The request pairs carry BMMId in Text and MaterialId in Value. This returns one entry per
+        // project, BMMId and material with the summed Quantity in Value, ProjectId in Id, BMMId in
+        // Text and MaterialId in Text2.
         var materialsSums = await _repository.AsQueryable()
             .Where(g => request.Any(r=>r.Text == g.BMMId && r.Value == g.MaterialId))
+            .GroupBy(g => new { g.ProjectId, g.BMMId, g.MaterialId })
             .Select(g=>new ValueText<long,decimal,long,long>
             {
-                Value=g.Quantity,
+                Value=SqlFunc.AggregateSum(g.Quantity),
                 Id=g.ProjectId,
                 Text=g.BMMId,
                 Text2=g.MaterialId,
@@ -281,10 +283,9 @@ public class MonthStatOfMaterialsService : IDynamicApiController, IMonthStatOfMa
             var now= DateTime.Now;
             foreach (var model in request)
             {
-                // Stepping back by the day-of-month lands on the last day of the previous month,
-                // so a 2024-03-15 entry is filed under 2024-02-29. Each stat is booked to the
-                // month before its StatDate.
-                var dt = model.StatDate.AddDays(-model.StatDate.Day);
+                // Stepping back to the first day of the month files a 2024-03-15 entry under
+                // 2024-03-01, the month of its StatDate.
+                var dt = model.StatDate.AddDays(1 - model.StatDate.Day);
                 // Only the first row for the pair and month is used. Further rows for the same
                 // month are not touched.
                 var item = bussinessMaterialsMonths
@@ -341,11 +342,10 @@ public class MonthStatOfMaterialsService : IDynamicApiController, IMonthStatOfMa
                 Text=s.BMMId,
             }))
             .AnyAwaitAsync(async s=>s.HasVal()&&
-             await _provider.GetRequiredService<IBudgetTreesService>()
-            .SendExcessWarningAsync(new BaseSyncMaterialRequest
+             await SendExcessWarningAsync(new BaseSyncMaterialRequest
             {
                 BMMId = s.Text,
-                MaterialId = s.Value,
+                MaterialId = s.Text2,
                 ProjectId=s.Id,
             }));
         }
@@ -354,9 +354,9 @@ public class MonthStatOfMaterialsService : IDynamicApiController, IMonthStatOfMa
             var result = true;
             foreach (var model in request)
             {
-                // This shifts to the previous month's last day, the same as the batch branch
-                // above. WriteMaterialStatAsync then moves it to that month's first day.
-                model.StatDate= model.StatDate.AddDays(-model.StatDate.Day);
+                // This moves to the first day of the month of StatDate, the same as the batch
+                // branch above.
+                model.StatDate= model.StatDate.AddDays(1 - model.StatDate.Day);
                 // The write runs before the && so that a failed item does not stop later items
                 // from being written. One failure still makes the overall result false.
                 result = await WriteMaterialStatAsync(model.Adapt<SyncMaterialRequest>(), cancellationToken) && result;

@@ -33,7 +33,7 @@ public class MonthStatOfMaterialsSubscriberService: BaseCapSubscribe<IMonthStatO
                 // The warning check is triggered only after a successful write, so warnings are
                 // always computed from updated statistics. It runs as a separate message, and the
                 // same request is re-published under the warning topic.
-                await _capPublisher.PublishAsync("RenneVik.HardCost.MonthStatOfMaterials:SendExcessWarningMsg", request, null,  cancellationToken);
+                await _capPublisher.PublishAsync("RenneVik.HardCost.MonthStatOfMaterials:SendExcessWarningMsg", request, (string?)null,  cancellationToken);
            }
         });
     }

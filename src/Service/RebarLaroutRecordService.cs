@@ -224,9 +224,10 @@ public class RebarLaroutRecordService : BaseService, IRebarLaroutRecordService
     public async Task<IEnumerable<BaseRebarLaroutRecordItemResponse>?> GetItemsAsync(
         IEnumerable<ValueText<long, long>> request, CancellationToken cancellationToken = default)
     {
-        // The request argument is never applied as a filter. Every record is returned, newest
-        // modification first.
+        // Each pair carries a BMMId in Value and a material Id in Text; the records of those pairs
+        // are returned, newest modification first.
         var list = await _repository.AsQueryable()
+            .Where(x => request.Any(r => r.Value == x.BMMId && r.Text == x.MaterialId))
             .OrderByDescending(x => x.ModifyTime)
             .Select<BaseRebarLaroutRecordItemResponse>()
             .ToListAsync(cancellationToken);
@@ -266,7 +267,7 @@ public class RebarLaroutRecordService : BaseService, IRebarLaroutRecordService
         {
             // The request is known to contain this Id, because the list was loaded by those keys.
             // If the request repeats a key, only its first value is applied.
-            item.DesignQuantity = request.FirstOrDefault(x => x.Key == item.Id)!.Value;
+            item.ApplyQuantity = request.FirstOrDefault(x => x.Key == item.Id)!.Value;
             // Only the result of the last update is returned. An earlier failed update is hidden
             // if a later one succeeds.
             result = await _repository.UpdateAsync(item, cancellationToken);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using RenneVik.HardCost.DataEntity;
+using RenneVik.Enums;
 using RenneVik.HardCost.Request;
 
 namespace RenneVik.HardCost.Service.Extensions;
@@ -60,8 +61,8 @@ internal class BudgetMainMappingProcessor
             {
                 Id = Yitter.IdGenerator.YitIdHelper.NextId(),
                 ProjectId = model.ProjectId,
-                CMId = child.Type == 5 ? child.ObjectId : model.CMId,
-                DepartmentId = child.Type == 2 ? child.ObjectId : 0,
+                CMId = child.Type == BudgetTreeType.Custom ? child.ObjectId : model.CMId,
+                DepartmentId = child.Type == BudgetTreeType.Department ? child.ObjectId : 0,
             };
             // The row is added before recursing, so results come out in pre-order, parent before
             // children.

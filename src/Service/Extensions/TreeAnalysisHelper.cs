@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using RenneVik.HardCost.DataEntity;
+using RenneVik.Enums;
 using RenneVik.HardCost.Request;
 
 namespace RenneVik.HardCost.Service.Extensions;
@@ -11,7 +12,8 @@ namespace RenneVik.HardCost.Service.Extensions;
 internal class TreeAnalysisHelper
 {
     /// <summary>
-    /// budgetMains is not read, and the returned mapping list is always empty.
+    /// budgetMains is not read. The returned mapping list holds the BudgetMainMapping rows of the
+    /// flattened nodes, one per ProjectId, DepartmentId and CMId.
     /// </summary>
     internal static (List<BaseBudgetTreesRequest>, List<BudgetMainMapping>) AnalysisTree(IEnumerable<AppendBudgetTreesRequest> request,
         IEnumerable<BudgetMainMapping> budgetMains)
@@ -31,6 +33,7 @@ internal class TreeAnalysisHelper
             }
         }
 
+        mainMappings.AddRange(BudgetMainMappingProcessor.GeneratePaths(trees).DistinctBy(m => (m.ProjectId, m.DepartmentId, m.CMId)));
         return (trees, mainMappings);
     }
 
@@ -46,7 +49,7 @@ internal class TreeAnalysisHelper
             item.ParentId = parentId;
             // Type 6 nodes inherit the parent's BMMId, so a material node points at the mapping of
             // its nearest non-material ancestor; other types use their own ObjectId.
-            item.BMMId = item.Type == 6 ? bmmId : item.ObjectId;
+            item.BMMId = item.Type == BudgetTreeType.Material ? bmmId : item.ObjectId;
             trees.Add(item);
             if (item.Children.HasVal())
             {

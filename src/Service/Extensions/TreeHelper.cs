@@ -9,7 +9,7 @@ namespace RenneVik.HardCost.Service.Extensions;
 /// </summary>
 internal static class TreeHelper
 {
-    internal static IEnumerable<T> GetTree<T>(IEnumerable<T> request, long rootId = 0) where T : BaseBudgetNodeTreeResponse<T>
+    internal static IEnumerable<T> GetTree<T>(this IEnumerable<T> request, long rootId = 0) where T : BaseBudgetNodeTreeResponse<T>
     {
         var result = new List<T>();
         BuildTreeRecursive(request.ToLookup(g => g.ParentId), result, rootId);
