@@ -20,6 +20,8 @@ public class BaseBudgetTreesRequest
     public MaterialBigType MaterialBigType { get; set; }
     public int Sort { get; set; }
     public string? Remark { get; set; }
+    /// <summary>A new node can be deleted until its version is released.</summary>
+    public bool IsCanDeleted { get; set; } = true;
 }
 
 /// <summary>A node with its children.</summary>
@@ -146,5 +148,4 @@ public class SetBudgetTreesRequest : BaseBudgetTreesRequest
 {
     public decimal CompleteQuantity { get; set; }
     public bool IsComplete { get; set; }
-    public bool IsCanDeleted { get; set; }
 }

@@ -80,9 +80,17 @@ internal static class Sugar
 
     private sealed class GroupRewriter(ParameterExpression row, Expression key, ParameterExpression grouping) : ExpressionVisitor
     {
-        public override Expression? Visit(Expression? node) =>
-            node is not null && Microsoft.EntityFrameworkCore.Query.ExpressionEqualityComparer.Instance.Equals(node, key)
-                ? Expression.Property(grouping, "Key") : base.Visit(node);
+        private static readonly Microsoft.EntityFrameworkCore.Query.ExpressionEqualityComparer Same = Microsoft.EntityFrameworkCore.Query.ExpressionEqualityComparer.Instance;
+
+        public override Expression? Visit(Expression? node)
+        {
+            if (node is null) return null;
+            if (Same.Equals(node, key)) return Expression.Property(grouping, "Key");
+            // A column of a composite key new { x.A, x.B } is g.Key.A.
+            if (key is NewExpression composite && composite.Arguments.Select((a, i) => (a, i)).FirstOrDefault(p => Same.Equals(p.a, node)) is ({ } _, var index))
+                return Expression.MakeMemberAccess(Expression.Property(grouping, "Key"), composite.Members![index]);
+            return base.Visit(node);
+        }
 
         protected override Expression VisitMethodCall(MethodCallExpression node) => node.Method.DeclaringType == typeof(SqlFunc) ? node.Method.Name switch
         {
