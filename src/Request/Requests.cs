@@ -100,7 +100,8 @@ public class BaseSetRebarLaroutRecordRequest
 {
     public long Id { get; set; }
     public long BMMId { get; set; }
-    public long MaterialId { get; set; }
+    /// <summary>On update, null keeps the stored material.</summary>
+    public long? MaterialId { get; set; }
     public string? Specifications { get; set; }
     public string? Picture { get; set; }
     public decimal Size { get; set; }
@@ -113,7 +114,8 @@ public class TonnageRequest
 {
     public long Id { get; set; }
     public long BMMId { get; set; }
-    public long MaterialId { get; set; }
+    /// <summary>On update, null keeps the stored material.</summary>
+    public long? MaterialId { get; set; }
     public string? Specifications { get; set; }
     public string? Picture { get; set; }
     public decimal Tonnage { get; set; }

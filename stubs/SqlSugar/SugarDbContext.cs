@@ -23,6 +23,8 @@ public sealed class SugarDbContext(DbContextOptions<SugarDbContext> options, Sug
             var entity = modelBuilder.Entity(type);
             foreach (var property in type.GetProperties().Where(p => p.GetCustomAttribute<SugarColumn>()?.IsPrimaryKey == true))
                 entity.Property(property.Name).ValueGeneratedNever();
+            foreach (var property in type.GetProperties().Where(p => p.GetCustomAttribute<SugarColumn>()?.DecimalDigits > 0))
+                entity.Property(property.Name).HasPrecision(18, property.GetCustomAttribute<SugarColumn>()!.DecimalDigits);
             foreach (var property in type.GetProperties().Where(p => p.PropertyType == typeof(string)))
                 entity.Property(property.Name).IsRequired(false);
             foreach (var index in type.GetCustomAttributes<SugarIndex>())
