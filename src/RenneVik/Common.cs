@@ -27,8 +27,8 @@ namespace RenneVik
     public interface IDataEntity { }
     public interface IEntity { }
     public interface IBaseId { long Id { get; set; } }
-    public interface IName { string Name { get; set; } }
-    public interface IHierarchy { long ParentId { get; set; } int Level { get; set; } }
+    public interface IName { }
+    public interface IHierarchy { }
     public interface ICreateBy { long CreateBy { get; set; } }
     public interface ICreateTime { DateTime CreateTime { get; set; } }
     public interface IModifyBy { long ModifyBy { get; set; } }

@@ -1,7 +1,7 @@
 // Stand-in for a CAP message broker (every CAP transport needs an outside server): an in-memory
 // queue plugged into DotNetCore.CAP, so that a message published in the program reaches each
 // consumer group subscribed to its topic. A message sent before any group subscribed its topic
-// waits for the first one that does.
+// waits for the first one that does; of those, the latest thousand are kept.
 using System.Threading.Channels;
 using DotNetCore.CAP.Messages;
 using DotNetCore.CAP.Transport;
@@ -43,6 +43,7 @@ internal sealed class InMemoryQueue : ITransport, IConsumerClientFactory
         {
             var groups = _consumers.Where(c => c.Topics.Contains(message.GetName())).GroupBy(c => c.Group).ToList();
             if (groups.Count == 0) _waiting.Add(message);
+            if (_waiting.Count > 1000) _waiting.RemoveAt(0);
             foreach (var group in groups) group.First().Deliver(message);
         }
         return Task.FromResult(OperateResult.Success);

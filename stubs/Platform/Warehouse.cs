@@ -32,15 +32,11 @@ namespace RenneVik.Warehouse.Response
         public string? Code { get; set; }
         public string? Name { get; set; }
         public string? Unit { get; set; }
-        /// <summary>1 concrete, 2 rebar, 3 tools, 0 other.</summary>
-        public int BigType { get; set; }
     }
 
     public class MaterialNamePageResponse
     {
         public List<MaterialNameResponse> Items { get; set; } = [];
-        public int Page { get; set; }
-        public int Size { get; set; }
         public int Total { get; set; }
     }
 }
@@ -108,17 +104,11 @@ namespace RenneVik.Warehouse.Client
             var rows = Matching(request).Where(m => !request.MaterialIds.Contains(m.Id)
                 && (string.IsNullOrWhiteSpace(request.Keyword) || m.Name!.Contains(request.Keyword.Trim()) || m.Code!.Contains(request.Keyword.Trim()))).ToList();
             var page = Math.Max(request.Page, 1);
-            return Task.FromResult(new MaterialNamePageResponse
-            {
-                Items = [.. rows.Skip((page - 1) * request.Size).Take(request.Size)],
-                Page = page,
-                Size = request.Size,
-                Total = rows.Count,
-            });
+            return Task.FromResult(new MaterialNamePageResponse { Items = [.. rows.Skip((page - 1) * request.Size).Take(request.Size)], Total = rows.Count });
         }
 
         private static IEnumerable<MaterialNameResponse> Matching(IncludeMaterialsRequest request) =>
             Catalogue.Where(m => (m.BigType == 2) == request.IsRebar)
-                .Select(m => new MaterialNameResponse { Id = m.Id, Code = m.Code, Name = m.Name, Unit = m.Unit, BigType = m.BigType });
+                .Select(m => new MaterialNameResponse { Id = m.Id, Code = m.Code, Name = m.Name, Unit = m.Unit });
     }
 }

@@ -42,7 +42,6 @@ public sealed class SugarDbContext(DbContextOptions<SugarDbContext> options, Sug
 public static class SugarDbFunctions
 {
     public static int RowNumber(DateTime orderByField) => throw new NotSupportedException();
-    public static int RowNumber(long orderByField) => throw new NotSupportedException();
 }
 
 public static class SqlSugarServiceCollectionExtensions

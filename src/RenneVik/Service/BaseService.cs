@@ -6,8 +6,6 @@ namespace RenneVik.Service;
 /// <summary>A service that is also a web API controller.</summary>
 public abstract class BaseService(IServiceProvider provider) : IDynamicApiController
 {
-    protected IServiceProvider Provider => provider;
-
     /// <summary>The rows as an .xlsx file: one column per property, headed by its DisplayName or Description where it has one.</summary>
     protected XlsxFileResult Excel<T>(IEnumerable<T> rows, string? sheetName = null, string? fileName = null)
     {
