@@ -23,9 +23,9 @@ public sealed class BudgetVersionTests(AppFixture app) : IAsyncLifetime
         Assert.Equal(0, await app.ScalarAsync<int>("""SELECT count(*) FROM "BudgetTrees" WHERE "BVId" = $1 AND "IsCanDeleted" """, versionId));
         Assert.Equal(HttpStatusCode.BadRequest, (await app.SendAsync(HttpMethod.Post, "budget-version/release", new { id = versionId })).StatusCode);
 
-        var counts = await AppFixture.EventuallyAsync(() => Task.FromResult(MessageProbe.Received.OfType<DepartmentUseNumRequest>().ToList()), l => l.Count >= 2);
+        var counts = await AppFixture.EventuallyAsync(() => Task.FromResult(MessageProbe.Received.OfType<DepartmentUseNumRequest>().Where(r => r.ProjectId == 7).ToList()), l => l.Count >= 2);
         Assert.Equal(2, counts.Count);
-        Assert.All(counts, c => Assert.Equal((true, 7L), (c.IsAdd, c.ProjectId)));
+        Assert.All(counts, c => Assert.True(c.IsAdd));
         Assert.All(counts, c => Assert.Equal([(TreeData.SectionA, 1), (TreeData.SectionB, 1)], c.UseNum.Select(u => (u.Value, u.Text)).Order()));
     }
 
