@@ -114,5 +114,14 @@ public sealed class MessageProbe : ICapSubscribe
     public void OnDepartmentUseNum(DepartmentUseNumRequest request) => Received.Enqueue(request);
 }
 
+/// <summary>A test of the program, started on empty tables.</summary>
+public abstract class AppTests(AppFixture fixture) : IAsyncLifetime
+{
+    protected readonly AppFixture app = fixture;
+
+    public Task InitializeAsync() => app.ResetAsync();
+    public Task DisposeAsync() => Task.CompletedTask;
+}
+
 [CollectionDefinition("app")]
 public sealed class AppCollection : ICollectionFixture<AppFixture>;

@@ -7,11 +7,8 @@ using RenneVik.HardCost.Service;
 namespace HardCost.Tests;
 
 [Collection("app")]
-public sealed class BudgetMainMappingTests(AppFixture app) : IAsyncLifetime
+public sealed class BudgetMainMappingTests(AppFixture fixture) : AppTests(fixture)
 {
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
-
     [Fact]
     public async Task A_repeated_section_and_list_pair_updates_its_row()
     {

@@ -6,11 +6,8 @@ using static HardCost.Tests.TreeData;
 namespace HardCost.Tests;
 
 [Collection("app")]
-public sealed class BudgetTreesTests(AppFixture app) : IAsyncLifetime
+public sealed class BudgetTreesTests(AppFixture fixture) : AppTests(fixture)
 {
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
-
     [Fact]
     public async Task Legacy_create_stores_the_tree_with_its_mappings_and_append_adds_after_the_siblings()
     {

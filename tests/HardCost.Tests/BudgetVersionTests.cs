@@ -4,11 +4,8 @@ using RenneVik.HardCost.Request;
 namespace HardCost.Tests;
 
 [Collection("app")]
-public sealed class BudgetVersionTests(AppFixture app) : IAsyncLifetime
+public sealed class BudgetVersionTests(AppFixture fixture) : AppTests(fixture)
 {
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
-
     [Fact]
     public async Task Create_and_release_store_the_version_lock_the_nodes_and_count_the_sections()
     {

@@ -3,11 +3,8 @@ using System.Net;
 namespace HardCost.Tests;
 
 [Collection("app")]
-public sealed class CustomManifestTests(AppFixture app) : IAsyncLifetime
+public sealed class CustomManifestTests(AppFixture fixture) : AppTests(fixture)
 {
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
-
     [Fact]
     public async Task Records_are_set_by_name_or_id_listed_paged_and_deleted()
     {

@@ -7,11 +7,8 @@ using static HardCost.Tests.TreeData;
 namespace HardCost.Tests;
 
 [Collection("app")]
-public sealed class MessageTests(AppFixture app) : IAsyncLifetime
+public sealed class MessageTests(AppFixture fixture) : AppTests(fixture)
 {
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
-
     [Theory]
     [InlineData("CustomManifest", """{"Name":"甲"}""", """{"Name":"乙"}""")]
     [InlineData("BudgetMainMapping", """{"DepartmentId":5,"CMId":6}""", """{"DepartmentId":7,"CMId":8}""")]

@@ -5,11 +5,8 @@ using static HardCost.Tests.TreeData;
 namespace HardCost.Tests;
 
 [Collection("app")]
-public sealed class MonthStatOfMaterialsTests(AppFixture app) : IAsyncLifetime
+public sealed class MonthStatOfMaterialsTests(AppFixture fixture) : AppTests(fixture)
 {
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
-
     [Fact]
     public async Task Records_are_set_listed_paged_and_deleted()
     {

@@ -6,11 +6,8 @@ using static HardCost.Tests.TreeData;
 namespace HardCost.Tests;
 
 [Collection("app")]
-public sealed class RebarLaroutRecordTests(AppFixture app) : IAsyncLifetime
+public sealed class RebarLaroutRecordTests(AppFixture fixture) : AppTests(fixture)
 {
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
-
     [Fact]
     public async Task A_detailed_record_derives_length_bars_and_tonnage_from_the_spec()
     {
