@@ -1231,9 +1231,9 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
     /// <returns></returns>
     private async Task<BudgetVersion> GetNewBudgetVersionAsync(CancellationToken cancellationToken = default)
     {
-        // "Latest" means the non-temporary version with the greatest ModifyTime across all rows.
-        // No project filter is applied here, unlike the overload below. It returns null when no
-        // such version exists.
+        // "Latest" means the non-temporary version with the greatest ModifyTime. No project filter
+        // is applied here, unlike the overload below: within a request the repository reads only the
+        // signed-in user's project. It returns null when no such version exists.
         return await _budgetVersionRepository.AsQueryable()
             .Where(g => !g.IsTemp)
             .OrderByDescending(g => g.ModifyTime)

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json;
 using RenneVik.HardCost.Request;
 
 namespace HardCost.Tests;
@@ -16,9 +17,10 @@ public sealed class BudgetVersionTests(AppFixture fixture) : AppTests(fixture)
         Assert.Equal(("7", "t"), (projectId, modified));
         Assert.Equal(7, await app.ScalarAsync<int>("""SELECT count(*) FROM "BudgetTrees" WHERE "BVId" = $1 AND "IsCanDeleted" """, versionId));
 
-        Assert.True(await app.PostAsync<bool>("budget-version/release", new { id = versionId, theme = "首版", version = "V1" }));
+        var released = await app.SendAsync(HttpMethod.Post, "budget-version/release", new { id = versionId, theme = "首版", version = "V1" }, projectId: 7);
+        Assert.Equal("true", await released.Content.ReadAsStringAsync());
         Assert.Equal(0, await app.ScalarAsync<int>("""SELECT count(*) FROM "BudgetTrees" WHERE "BVId" = $1 AND "IsCanDeleted" """, versionId));
-        Assert.Equal(HttpStatusCode.BadRequest, (await app.SendAsync(HttpMethod.Post, "budget-version/release", new { id = versionId })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await app.SendAsync(HttpMethod.Post, "budget-version/release", new { id = versionId }, projectId: 7)).StatusCode);
 
         var counts = await AppFixture.EventuallyAsync(() => Task.FromResult(MessageProbe.Received.OfType<DepartmentUseNumRequest>().Where(r => r.ProjectId == 7).ToList()), l => l.Count >= 2);
         Assert.Equal(2, counts.Count);
@@ -56,6 +58,26 @@ public sealed class BudgetVersionTests(AppFixture fixture) : AppTests(fixture)
         Assert.True(await app.CallAsync<bool>(HttpMethod.Delete, $"budget-version/delete-temp-v/{draft}"));
         Assert.Equal(7, await app.ScalarAsync<int>("""SELECT count(*) FROM "BudgetTrees" """));
         Assert.Equal(1, await app.ScalarAsync<int>("""SELECT count(*) FROM "BudgetVersion" """));
+    }
+
+    [Fact]
+    public async Task Each_project_reads_only_its_own_versions_trees_and_mappings()
+    {
+        await TreeData.CreateReleasedAsync(app);
+        var other = new[] { TreeData.Node("项目", 0, 1, children: [TreeData.Node("其它", 2, 103)]) };
+        var created = await app.SendAsync(HttpMethod.Post, "budget-trees/create", new { id = 0, version = "", trees = other }, projectId: 2);
+        Assert.Equal("true", await created.Content.ReadAsStringAsync());
+        var draft = await app.ScalarAsync<long>("""SELECT "Id" FROM "BudgetVersion" WHERE "ProjectId" = 2""");
+        await app.SendAsync(HttpMethod.Post, "budget-version/release", new { id = draft, version = "V1" }, projectId: 2);
+
+        var engineer = await app.GetAsync<List<JsonElement>>("budget-trees/engineer-tree");
+        Assert.Equal(2, engineer.Single().GetProperty("children").GetArrayLength());
+        Assert.Single(await app.PostAsync<List<VersionRow>>("budget-version/list", new { }));
+
+        Assert.True(await app.PostAsync<bool>("budget-main-mapping/set", new { departmentId = 5, cmId = 6, parentId = 1 }));
+        await app.SendAsync(HttpMethod.Post, "budget-main-mapping/set", new { departmentId = 5, cmId = 6, parentId = 2 }, projectId: 2);
+        Assert.Equal("1:1,2:2", await app.ScalarAsync<string>(
+            """SELECT string_agg(concat("ProjectId", ':', "ParentId"), ',' ORDER BY "ProjectId") FROM "BudgetMainMapping" WHERE "DepartmentId" = 5"""));
     }
 
     private sealed record VersionRow(long Id, string Theme, string Version, bool IsTemp);

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -26,17 +27,22 @@ public interface ISqlSugarRepository<T> where T : class, new()
 
 /// <summary>
 /// The repository of an entity: gives a new row with Id 0 a snowflake id, fills the audit
-/// interfaces from the signed-in user (on insert where unset, and ModifyBy/ModifyTime on update),
-/// and hides soft-deleted rows.
+/// interfaces from the signed-in user (where unset, and ModifyBy/ModifyTime on update),
+/// hides soft-deleted rows and, within an HTTP request, rows of other projects than the user's.
 /// </summary>
-public class SqlSugarRepository<T>(SqlSugarClient context, IUserManager userManager) : ISqlSugarRepository<T> where T : class, new()
+public class SqlSugarRepository<T>(SqlSugarClient context, IUserManager userManager, IHttpContextAccessor httpContextAccessor)
+    : ISqlSugarRepository<T> where T : class, new()
 {
     public ISugarQueryable<T> AsQueryable()
     {
         var query = context.Queryable<T>();
-        if (!typeof(EntityBaseDeleted).IsAssignableFrom(typeof(T))) return query;
         var row = Expression.Parameter(typeof(T), "row");
-        return query.Where(Expression.Lambda<Func<T, bool>>(Expression.Not(Expression.Property(row, nameof(EntityBaseDeleted.IsDeleted))), row));
+        if (typeof(EntityBaseDeleted).IsAssignableFrom(typeof(T)))
+            query = query.Where(Expression.Lambda<Func<T, bool>>(Expression.Not(Expression.Property(row, nameof(EntityBaseDeleted.IsDeleted))), row));
+        if (!typeof(IProjectId).IsAssignableFrom(typeof(T)) || httpContextAccessor.HttpContext is null) return query;
+        var projectId = userManager.ProjectId;
+        Expression<Func<long>> value = () => projectId;
+        return query.Where(Expression.Lambda<Func<T, bool>>(Expression.Equal(Expression.Property(row, nameof(IProjectId.ProjectId)), value.Body), row));
     }
 
     public IUpdateable<T> AsUpdateable(T entity) => context.Updateable(Fill(entity, false));
@@ -106,8 +112,8 @@ public class SqlSugarRepository<T>(SqlSugarClient context, IUserManager userMana
         if (insert && IdOf(entity) == 0) typeof(T).GetProperty(nameof(IBaseId.Id))!.SetValue(entity, YitIdHelper.NextId());
         if (insert && entity is ICreateBy createBy && createBy.CreateBy == 0) createBy.CreateBy = userManager.UserId;
         if (insert && entity is ICreateTime createTime && createTime.CreateTime == default) createTime.CreateTime = now;
-        if (insert && entity is IProjectId projectId && projectId.ProjectId == 0) projectId.ProjectId = userManager.ProjectId;
-        if (insert && entity is IOwnerId ownerId && ownerId.OwnerId == 0) ownerId.OwnerId = userManager.OwnerId;
+        if (entity is IProjectId projectId && projectId.ProjectId == 0) projectId.ProjectId = userManager.ProjectId;
+        if (entity is IOwnerId ownerId && ownerId.OwnerId == 0) ownerId.OwnerId = userManager.OwnerId;
         if (entity is IModifyBy modifyBy && (!insert || modifyBy.ModifyBy == 0)) modifyBy.ModifyBy = userManager.UserId;
         if (entity is IModifyTime modifyTime && (!insert || modifyTime.ModifyTime == default)) modifyTime.ModifyTime = now;
         return entity;
