@@ -446,10 +446,9 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
 
         foreach (var item in _list)
         {
-            // Every returned material was filtered into _items by ObjectId. A concrete item with
-            // no tree row in the latest version would make FirstOrDefault return null here.
-            item.Quantity = _items!.FirstOrDefault(g => g.ObjectId == item.MaterialId)!.Quantity;
-            item.UseQuantity = _items!.FirstOrDefault(g => g.ObjectId == item.MaterialId)!.CompleteQuantity;
+            // A concrete item with no tree row in the latest version keeps 0 budget and used quantity.
+            item.Quantity = _items!.FirstOrDefault(g => g.ObjectId == item.MaterialId)?.Quantity ?? 0;
+            item.UseQuantity = _items!.FirstOrDefault(g => g.ObjectId == item.MaterialId)?.CompleteQuantity ?? 0;
         }
 
         return _list;
@@ -840,8 +839,17 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
                 item.Level = _budgetTrees.First(g => g.Id == item.ParentId).Level + 1;
         }
 
-        var _mapps = request.Where(g => g.BMMId <= 0).Adapt<List<BudgetMainMapping>>();
-        return await _mainMappRepository.InsertRangeReturnSnowlistAsync(_mapps, cancellationToken);
+        // Each DepartmentId+CMId key of the user's project (where reads and inserts go) is stored
+        // once, and a row already stored is reused.
+        var _mapps = new List<BudgetMainMapping>();
+        foreach (var model in request.Where(g => g.BMMId <= 0).Adapt<List<BudgetMainMapping>>().DistinctBy(m => (m.DepartmentId, m.CMId)))
+        {
+            var _stored = await _mainMappRepository.AsQueryable().Where(x => x.DepartmentId == model.DepartmentId && x.CMId == model.CMId).FirstAsync(cancellationToken);
+            if (_stored == null)
+                await _mainMappRepository.InsertAsync(model, cancellationToken);
+            _mapps.Add(_stored ?? model);
+        }
+        return _mapps;
     }
 
     /// <summary>
@@ -1078,9 +1086,8 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
     [HttpGet, ApiDescriptionSettings(Name = "Export"), DisplayName("导出分部分项清单")]
     public async Task<FileResult> ExportBudgetNodeAsync(long bvId, CancellationToken cancellationToken)
     {
-        // The left join yields one row per matching MonthStatOfMaterials record. A node with
-        // several monthly records appears once per record, and TotalConsumeQuantity on each row is
-        // that month's quantity, not a sum. Nodes with no record keep one row.
+        // The left join yields one row per matching MonthStatOfMaterials record; the rows of a node
+        // are merged below into one, whose TotalConsumeQuantity is the sum of its records.
         List<BudgetNodeExcelResponse>? _result = await _repository.AsQueryable()
             .LeftJoin<MonthStatOfMaterials>((b, m) => m.BMMId == b.BMMId && m.MaterialId == b.ObjectId)
             .Where(b => b.BVId == bvId)
@@ -1103,6 +1110,7 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
             .ToListAsync(cancellationToken);
         if (!_result.HasVal())
             throw Oops.Oh(ErrorCode.D5);
+        _result = [.. _result!.GroupBy(g => g.Id).Select(g => { var row = g.First(); row.TotalConsumeQuantity = g.Sum(s => s.TotalConsumeQuantity); return row; })];
 
         AssemblySerialNumberAsync(_result!);
 

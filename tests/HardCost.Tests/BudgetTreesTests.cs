@@ -24,6 +24,9 @@ public sealed class BudgetTreesTests(AppFixture fixture) : AppTests(fixture)
         Assert.True(await app.PostAsync<bool>("budget-trees/append",
             new[] { new { parentId = sectionA, bvId = versionId, bmmId = SectionA, type = 5, objectId = 501L, name = "自定义" } }));
         Assert.Equal("4|1", await app.ScalarAsync<string>("""SELECT concat("Sort", '|', "Level") FROM "BudgetTrees" WHERE "ObjectId" = 501"""));
+        Assert.True(await app.PostAsync<bool>("budget-trees/append",
+            new[] { new { parentId = sectionA, bvId = versionId, type = 2, objectId = 502L, name = "垫层" }, new { parentId = sectionA, bvId = versionId, type = 2, objectId = 503L, name = "砖胎膜" } }));
+        Assert.Equal(3, await app.ScalarAsync<int>("""SELECT count(*) FROM "BudgetTrees" WHERE "ObjectId" BETWEEN 501 AND 503"""));
     }
 
     [Fact]
@@ -149,8 +152,8 @@ public sealed class BudgetTreesTests(AppFixture fixture) : AppTests(fixture)
         Assert.Equal((5m, 45m, 0.03996m, 10m - 0.03996m), (row.GetProperty("completeNum").GetDecimal(), row.GetProperty("completeLength").GetDecimal(),
             row.GetProperty("completeWeight").GetDecimal(), row.GetProperty("remainingWeight").GetDecimal()));
 
-        var concrete = await app.PostAsync<List<JsonElement>>("budget-trees/get-budget-concrete-items", new[] { new { materialId = Concrete }, new { materialId = Formwork } });
-        Assert.Equal([(Concrete, 100m)], concrete.Select(c => (c.GetProperty("materialId").GetInt64(), c.GetProperty("quantity").GetDecimal())));
+        var concrete = await app.PostAsync<List<JsonElement>>("budget-trees/get-budget-concrete-items", new[] { new { materialId = Concrete }, new { materialId = Formwork }, new { materialId = 2002L } });
+        Assert.Equal([(Concrete, 100m), (2002L, 0m)], concrete.Select(c => (c.GetProperty("materialId").GetInt64(), c.GetProperty("quantity").GetDecimal())).Order());
     }
 
     [Fact]
@@ -174,11 +177,13 @@ public sealed class BudgetTreesTests(AppFixture fixture) : AppTests(fixture)
     public async Task The_section_list_exports_as_xlsx_with_serial_numbers()
     {
         var versionId = await CreateReleasedAsync(app);
+        await SetUsageAsync(SectionA, Concrete, 2m, new DateTime(2026, 3, 1));
+        await SetUsageAsync(SectionA, Concrete, 3m, new DateTime(2026, 4, 1));
         var response = await app.SendAsync(HttpMethod.Get, $"budget-trees/export/{versionId}");
         Assert.Equal("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", response.Content.Headers.ContentType?.MediaType);
         var rows = (await new MemoryStream(await response.Content.ReadAsByteArrayAsync()).QueryAsync(useHeaderRow: true)).Cast<IDictionary<string, object>>().ToList();
         Assert.Equal(7, rows.Count);
-        Assert.Contains(rows, r => (string)r["SerialNumber"] == "1-1-2" && (string)r["Name"] == "混凝土C30");
+        Assert.Contains(rows, r => (string)r["SerialNumber"] == "1-1-2" && (string)r["Name"] == "混凝土C30" && Convert.ToDecimal(r["TotalConsumeQuantity"]) == 5m);
         Assert.Equal(HttpStatusCode.BadRequest, (await app.SendAsync(HttpMethod.Get, "budget-trees/export/1")).StatusCode);
     }
 

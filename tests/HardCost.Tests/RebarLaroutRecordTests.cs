@@ -47,6 +47,7 @@ public sealed class RebarLaroutRecordTests(AppFixture fixture) : AppTests(fixtur
         var rows = (await new MemoryStream(await export.Content.ReadAsByteArrayAsync()).QueryAsync(useHeaderRow: true)).Cast<IDictionary<string, object>>().ToList();
         Assert.Equal([1d, 2d], rows.Select(r => Convert.ToDouble(r["RowNumber"])).Order());
         Assert.Contains(rows, r => Convert.ToDecimal(r["Tonnage"]) == 0.01m);
+        Assert.Equal(HttpStatusCode.NoContent, (await app.SendAsync(HttpMethod.Post, "rebar-larout-record/export", new { bmmId = 999 })).StatusCode);
 
         var list = await app.PostAsync<List<JsonElement>>("rebar-larout-record/list", new { bmmId = SectionA });
         var (first, second) = (list[0].GetProperty("id").GetInt64(), list[1].GetProperty("id").GetInt64());

@@ -1,4 +1,5 @@
 using System.Reflection;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
 using MiniExcel = MiniExcelLibs.MiniExcel;
 
 namespace RenneVik.Service;
@@ -19,8 +20,11 @@ public abstract class BaseService(IServiceProvider provider) : IDynamicApiContro
     }
 }
 
-public class XlsxFileResult : FileContentResult
+/// <summary>An .xlsx file to download. It converts to the action's result, so an action that returns none answers 204.</summary>
+public class XlsxFileResult(byte[] contents, string fileName) : IConvertToActionResult
 {
-    public XlsxFileResult(byte[] contents, string fileName)
-        : base(contents, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet") => FileDownloadName = fileName;
+    public IActionResult Convert() =>
+        new FileContentResult(contents, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet") { FileDownloadName = fileName };
+
+    public static implicit operator FileResult(XlsxFileResult file) => (FileResult)file.Convert();
 }
