@@ -17,7 +17,6 @@ public interface ISqlSugarRepository<T> where T : class, new()
     Task<bool> InsertNowAsync(T entity, CancellationToken cancellationToken = default);
     Task<bool> InsertRangeAsync(List<T> entities, CancellationToken cancellationToken = default);
     Task<long> InsertReturnSnowflakeIdAsync(T entity, CancellationToken cancellationToken = default);
-    Task<List<T>> InsertRangeReturnSnowlistAsync(List<T> entities, CancellationToken cancellationToken = default);
     Task<bool> InsertOrUpdateAsync(T entity, CancellationToken cancellationToken = default);
     Task<bool> UpdateAsync(T entity, CancellationToken cancellationToken = default);
     Task<bool> DeleteAsync(Expression<Func<T, bool>> whereExpression, CancellationToken cancellationToken = default);
@@ -69,12 +68,6 @@ public class SqlSugarRepository<T>(SqlSugarClient context, IUserManager userMana
 
     public async Task<long> InsertReturnSnowflakeIdAsync(T entity, CancellationToken cancellationToken = default) =>
         await InsertAsync(entity, cancellationToken) ? IdOf(entity) : 0;
-
-    public async Task<List<T>> InsertRangeReturnSnowlistAsync(List<T> entities, CancellationToken cancellationToken = default)
-    {
-        if (entities.Count > 0) await InsertRangeAsync(entities, cancellationToken);
-        return entities;
-    }
 
     public async Task<bool> InsertOrUpdateAsync(T entity, CancellationToken cancellationToken = default) =>
         IdOf(entity) > 0 && await IsAnyAsync(IdEquals(IdOf(entity)), cancellationToken)
