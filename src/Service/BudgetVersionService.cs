@@ -171,14 +171,17 @@ public partial class BudgetVersionService : IBudgetVersionService
         // With no Id, nothing is created once any version row exists; (0, false) signals this.
         if (request.Id <= 0 && await _repository.IsAnyAsync(g => g.Id > 0, cancellationToken)) return (0, false);//返回该版本暂存版本已经存在
         if (request.Id <= 0) return (await AddAsync(request, cancellationToken), false);//新建 返回新建Id
-        // Matches either the version itself or one derived from it through SVId. If several match,
-        // FirstAsync takes one of them.
-        var vers = await _repository.AsQueryable().FirstAsync(g => g.SVId == request.Id || g.Id == request.Id, cancellationToken);
+        // Matches either the version itself or one derived from it through SVId; a draft among
+        // them is taken first.
+        var vers = await _repository.AsQueryable().OrderByDescending(g => g.IsTemp).FirstAsync(g => g.SVId == request.Id || g.Id == request.Id, cancellationToken);
         if (!vers.HasVal()) throw Oops.Oh(ErrorCode.D5000);
         // A released match is never overwritten; a new version row derived from it is added
         // instead.
         if (!vers!.IsTemp) return (await AddAsync(request, cancellationToken), false);
+        // The draft keeps its own key; the request's Id may name its source version.
+        var _id = vers.Id;
         vers = request.Adapt(vers);
+        vers.Id = _id;
         // An empty version number keeps the row a draft, and a filled one releases it. The true in
         // the result means the existing row was overwritten.
         vers.IsTemp = request.Version.isEmpty();

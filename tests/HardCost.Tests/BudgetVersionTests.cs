@@ -53,6 +53,10 @@ public sealed class BudgetVersionTests(AppFixture fixture) : AppTests(fixture)
         Assert.Equal(7, await app.ScalarAsync<int>("""SELECT count(*) FROM "BudgetTrees" WHERE "BVId" = $1""", draft));
         Assert.Equal(0, await app.ScalarAsync<int>(
             """SELECT count(*) FROM "BudgetTrees" c WHERE c."BVId" = $1 AND (c."ParentId" <> 0 AND NOT EXISTS (SELECT 1 FROM "BudgetTrees" p WHERE p."Id" = c."ParentId" AND p."BVId" = $1))""", draft));
+        Assert.True(await app.PostAsync<bool>("budget-trees/create", new { id = released, version = "", trees = TreeData.Trees() }));
+        Assert.Equal($"{draft}:t:|{released}:f:V1", await app.ScalarAsync<string>(
+            """SELECT string_agg(concat("Id", ':', "IsTemp", ':', "Version"), '|' ORDER BY "IsTemp" DESC) FROM "BudgetVersion" """));
+        Assert.Equal(7, await app.ScalarAsync<int>("""SELECT count(*) FROM "BudgetTrees" WHERE "BVId" = $1""", released));
 
         Assert.Equal(HttpStatusCode.BadRequest, (await app.SendAsync(HttpMethod.Delete, $"budget-version/delete-temp-v/{released}")).StatusCode);
         Assert.True(await app.CallAsync<bool>(HttpMethod.Delete, $"budget-version/delete-temp-v/{draft}"));

@@ -51,9 +51,11 @@ public sealed class MonthStatOfMaterialsTests(AppFixture fixture) : AppTests(fix
         Assert.Empty(app.Notifications);
 
         Assert.True(await app.PostAsync<bool>("month-stat-of-materials/set-materials-day-stat",
-            new[] { new { projectId = 1, bmmId = SectionA, materialId = RebarA, quantity = 3m, statDate = "2026-03-09" } }));
+            new[] { new { projectId = 1, bmmId = SectionA, materialId = RebarA, quantity = 3m, statDate = "2026-03-09" },
+                    new { projectId = 1, bmmId = SectionB, materialId = RebarB, quantity = 6m, statDate = "2026-03-09" } }));
         var sent = app.Notifications.ToList();
-        Assert.Equal([1L, 2L], sent.Select(n => n.UserId).Order());
-        Assert.All(sent, n => Assert.Equal((8001, 1L, "基础工程", "螺纹钢Φ12"), (n.Type, n.ProjectId, n.Params["CostStructure"], n.Params["MaterialName"])));
+        Assert.Equivalent(new[] { (1L, "基础工程", "螺纹钢Φ12"), (1L, "主体结构", "螺纹钢Φ16"), (2L, "基础工程", "螺纹钢Φ12"), (2L, "主体结构", "螺纹钢Φ16") },
+            sent.Select(n => (n.UserId, n.Params["CostStructure"], n.Params["MaterialName"])), strict: true);
+        Assert.All(sent, n => Assert.Equal((8001, 1L), (n.Type, n.ProjectId)));
     }
 }
