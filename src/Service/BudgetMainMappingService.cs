@@ -152,14 +152,13 @@ public class BudgetMainMappingService : IBudgetMainMappingService
         // Starts as a failure so a request that is neither a delete nor carries Data is reported
         // as not synced.
         var res = SyncResult.Fail(request.TableName, request.Id, request.BusinessId);
-        // A delete needs a positive BusinessId; a deleted flag with BusinessId 0 falls through to
-        // the Data branch or stays failed.
+        // A delete needs a positive BusinessId; a deleted flag with BusinessId 0 stays failed.
         if (request.IsDeleted && request.BusinessId > 0)
         {
             //删除
             res = await DeleteAsync(new KeyBudgetMainMappingRequest { Id = request.BusinessId }, cancellationToken) ? SyncResult.Success(request.TableName, request.Id, request.BusinessId) : SyncResult.Fail(request.TableName, request.Id, request.BusinessId);
         }
-        else if (request.Data.HasVal())
+        else if (!request.IsDeleted && request.Data.HasVal())
         {
             //新增或修改
             if (request.BusinessId > 0)

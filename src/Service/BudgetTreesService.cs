@@ -154,8 +154,11 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
             return false;
 
         var _items = _trees.Item1!.Adapt<List<BudgetTrees>>().OrderBy(o => o.ParentId);
+        // Each new sibling takes the next Sort after the stored ones and after the siblings before it.
+        var _next = new Dictionary<long, int>();
         foreach (var item in _items)
-            item.Sort = _sorts.Any(g => g.ParentId == item.ParentId) ? _sorts.First(g => g.ParentId == item.ParentId).Count + 1 : 1;
+            item.Sort = _next[item.ParentId] = _next.TryGetValue(item.ParentId, out var _sort) ? _sort + 1
+                : _sorts.Any(g => g.ParentId == item.ParentId) ? _sorts.First(g => g.ParentId == item.ParentId).Count + 1 : 1;
 
         return await _repository.InsertRangeAsync(_items.ToList(), cancellationToken);
     }
@@ -529,9 +532,8 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
         //设置工程量
         foreach (var item in _list)
         {
-            // Assumes every material returned by the client is one of the requested ObjectIds. A
-            // material without a tree row would cause a null dereference here.
-            item.Quantity = _items.FirstOrDefault(g => g.ObjectId == item.Id)!.Quantity;
+            // A material without a tree row keeps 0 budget quantity.
+            item.Quantity = _items.FirstOrDefault(g => g.ObjectId == item.Id)?.Quantity ?? 0;
             //已使用量
             item.UseQuantity = _quantitys.HasVal() && _quantitys!.Any(g => g.Text2 == item.Id) ?
                 _quantitys!.FirstOrDefault(g => g.Text2 == item.Id)!.Value : 0m;
@@ -1346,7 +1348,7 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
                 cancellationToken) ? SyncResult.Success(request.TableName, request.Id, request.BusinessId)
                     : SyncResult.Fail(request.TableName, request.Id, request.BusinessId));
         }
-        else if (request.Data.HasVal())
+        else if (!request.IsDeleted && request.Data.HasVal())
         {
             // BusinessId, when given, overrides any Id carried in the data, so the update targets
             // the local record.

@@ -107,14 +107,14 @@ public partial class BudgetVersionService : IBudgetVersionService
     public virtual async Task<bool> SyncAsync(SyncRequest<SetBudgetVersionRequest> request, CancellationToken cancellationToken = default)
     {
 
-        // Starts as a failure. It stays that way when the request is neither a delete with a
-        // BusinessId nor carries data.
+        // Starts as a failure. It stays that way for a delete without a BusinessId and for a
+        // request without data.
         var res = SyncResult.Fail(request.TableName, request.Id, request.BusinessId);
         //操作 删除数据
         if (request.IsDeleted && request.BusinessId > 0)
             res = await DeleteAsync(new KeyBudgetVersionRequest { Id = request.BusinessId }, cancellationToken) ? SyncResult.Success(request.TableName, request.Id, request.BusinessId) : SyncResult.Fail(request.TableName, request.Id, request.BusinessId);
         //操作 增加和修改
-        else if (request.Data.HasVal())
+        else if (!request.IsDeleted && request.Data.HasVal())
         {
             // A known BusinessId overrides the Id in the data, so the sync targets that local row.
             if (request.BusinessId > 0)

@@ -122,17 +122,15 @@ CancellationToken cancellationToken = default)
     public virtual async Task<bool> SyncAsync(SyncRequest<SetCustomManifestRequest> request, 
 CancellationToken cancellationToken = default)
     {
-        // Starts as a failure so that a request with neither a delete flag nor data publishes
-        // nothing and returns false.
+        // Starts as a failure so that a delete without a positive BusinessId, or a request without
+        // data, publishes nothing and returns false.
         SyncResult result = SyncResult.Fail(request.TableName, request.Id, request.BusinessId);
         //删除实体
         if(request.IsDeleted && request.BusinessId>0)
         {
-            // Deletion needs a positive BusinessId; a delete request without one falls through to
-            // the add-or-update branch only if Data is present.
             result = await DeleteAsync(new KeyCustomManifestRequest { Id = request.BusinessId }, cancellationToken) ? SyncResult.Success(request.TableName, request.Id, request.BusinessId) : SyncResult.Fail(request.TableName, request.Id, request.BusinessId);
         }
-        else if(request.Data.HasVal())//添加或者修改实体
+        else if(!request.IsDeleted && request.Data.HasVal())//添加或者修改实体
         {
             //根据业务id赋值给实体id，当业务Id大于0为更新实体,业务Id小于等于0为插入实体时，其业务Id需要取到实际增加的实体Id
             if(request.BusinessId>0)

@@ -194,7 +194,7 @@ public class MonthStatOfMaterialsService : IDynamicApiController, IMonthStatOfMa
                 ? SyncResult.Success(request.TableName, request.Id, request.BusinessId)
                 : SyncResult.Fail(request.TableName, request.Id, request.BusinessId);
         }
-        else if (request.Data.HasVal())
+        else if (!request.IsDeleted && request.Data.HasVal())
         {
             if (request.BusinessId > 0)
             {
@@ -311,6 +311,7 @@ public class MonthStatOfMaterialsService : IDynamicApiController, IMonthStatOfMa
                         ModifiedTime=now,
                     };
                     await _repository.InsertNowAsync(item);
+                    bussinessMaterialsMonths.Add(item);
                 }
                 else                {
                     // Quantities accumulate. Sending the same daily stat twice adds it twice.

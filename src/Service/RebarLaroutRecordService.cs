@@ -262,15 +262,14 @@ public class RebarLaroutRecordService : BaseService, IRebarLaroutRecordService
             return false;
         }
 
-        var result = false;
+        var result = true;
         foreach (var item in list!)
         {
             // The request is known to contain this Id, because the list was loaded by those keys.
             // If the request repeats a key, only its first value is applied.
             item.ApplyQuantity = request.FirstOrDefault(x => x.Key == item.Id)!.Value;
-            // Only the result of the last update is returned. An earlier failed update is hidden
-            // if a later one succeeds.
-            result = await _repository.UpdateAsync(item, cancellationToken);
+            // Every row is updated, and one failed update makes the result false.
+            result = await _repository.UpdateAsync(item, cancellationToken) && result;
         }
 
         return result;
@@ -396,7 +395,7 @@ public class RebarLaroutRecordService : BaseService, IRebarLaroutRecordService
                 ? SyncResult.Success(request.TableName, request.Id, request.BusinessId)
                 : SyncResult.Fail(request.TableName, request.Id, request.BusinessId);
         }
-        else if (request.Data.HasVal())
+        else if (!request.IsDeleted && request.Data.HasVal())
         {
             if (request.BusinessId > 0)
             {
