@@ -154,7 +154,8 @@ public class BudgetTreesService(IServiceProvider provider, ISqlSugarRepository<B
             return false;
 
         var _items = _trees.Item1!.Adapt<List<BudgetTrees>>().OrderBy(o => o.ParentId);
-        // Each new sibling takes the next Sort after the stored ones and after the siblings before it.
+        // Each new sibling takes the next Sort after the stored siblings and the new ones before
+        // it.
         var _next = new Dictionary<long, int>();
         foreach (var item in _items)
             item.Sort = _next[item.ParentId] = _next.TryGetValue(item.ParentId, out var _sort) ? _sort + 1
